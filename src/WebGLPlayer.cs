@@ -549,12 +549,12 @@ namespace WebGLPlayerBuildProgram
                 }
             }
 
-            // The background image is copied under its original name. The loader, however,
-            // receives the name built by GetOutputFilePath.
+            // The background image goes through the same naming and compression as every other
+            // output, so it is written under the name that the loader receives.
             if (!string.IsNullOrEmpty(WebGlConfig.backgroundImage))
             {
                 var backgroundImgPath = new NPath(WebGlConfig.backgroundImage);
-                yield return CopyTool.Instance().Setup($"{DestinationPath}/Build/{backgroundImgPath.FileName}", backgroundImgPath);
+                yield return SetupPostProcessBuildFile(backgroundImgPath);
             }
         }
 
@@ -564,11 +564,11 @@ namespace WebGLPlayerBuildProgram
             // "data" comes from SetupAssembleData and "framework.js" from the executable outputs.
             var dataFileName = m_BuildOutputFiles["data"].FileName;
             var frameworkFileName = m_BuildOutputFiles["framework.js"].FileName;
-            // "wasm" is looked up only for Wasm builds, and "mem" only for asm.js or threaded
-            // builds. These conditions must stay in step with the linker outputs, which include a
-            // memory init file only when useWasm is false.
+            // "wasm" is looked up only for Wasm builds, and "mem" only for asm.js builds. These
+            // conditions must stay in step with the linker outputs, which include a memory init
+            // file only when useWasm is false.
             var wasmCodeFileName = WebGlConfig.useWasm ? m_BuildOutputFiles["wasm"].FileName : "";
-            var memFilename = WebGlConfig.useWasm && !WebGlConfig.threadsSupport ? "" : m_BuildOutputFiles["mem"].FileName;
+            var memFilename = WebGlConfig.useWasm ? "" : m_BuildOutputFiles["mem"].FileName;
             // "symbols.json" exists only when the linker was asked for a symbol map, under the
             // same condition as WithEmitSymbolMap.
             var symbolsFileName = !PlayerBuildConfig.Development && WebGlConfig.debugSymbolMode == WebGLDebugSymbolMode.External ? m_BuildOutputFiles["symbols.json"].FileName : "";
