@@ -25,11 +25,13 @@ namespace Bee.Core
             bool flag1, object option1, object option2, bool flag2, bool flag3, bool flag4, object option3, object option4, object option5, object option6,
             bool? flag5, object option7, CachingMode cachingMode, object option8, object option9, string argumentSeparator)
         {
-            Record(actionName, targetFiles, inputs, string.Join(argumentSeparator, commandLineArguments.Prepend(executableStringFor)));
+            Record(actionName, targetFiles, inputs, executableStringFor, commandLineArguments, argumentSeparator);
         }
 
-        internal void Record(string actionName, IEnumerable<NPath> targetFiles, IEnumerable<NPath> inputs, string commandLine)
+        // The command line is the executable and the arguments, joined with the separator.
+        internal void Record(string actionName, IEnumerable<NPath> targetFiles, IEnumerable<NPath> inputs, string executable, IEnumerable<string> arguments, string argumentSeparator = " ")
         {
+            var commandLine = string.Join(argumentSeparator, arguments.Prepend(executable));
             Actions.Add(new BuildAction(actionName, inputs.Select(path => path.ToString()).ToArray(), targetFiles.Select(path => path.ToString()).ToArray(), commandLine));
         }
     }
@@ -50,7 +52,7 @@ namespace Bee.Tools
 
         public static NPath SetupCopyFile(NPath destination, NPath source)
         {
-            Backend.Current.Record("CopyFile", new[] { destination }, new[] { source }, $"{CopyCommand} {source.InQuotes(SlashMode.Native)} {destination.InQuotes(SlashMode.Native)}");
+            Backend.Current.Record("CopyFile", new[] { destination }, new[] { source }, CopyCommand, new[] { source.InQuotes(SlashMode.Native), destination.InQuotes(SlashMode.Native) });
             return destination;
         }
     }

@@ -78,7 +78,7 @@ namespace Bee.Toolchain.Emscripten
             var arguments = new[] { "-r", "-o", output.InQuotes() }
                 .Concat(program.PerFileDefines.Select(define => $"-D{define.Define}"))
                 .Concat(program.Sources.Select(source => source.InQuotes()));
-            Backend.Current.Record("Compile", new[] { output }, program.Sources, $"{((EmscriptenToolchain)ToolChain).Sdk.Emcc.InQuotes()} {string.Join(" ", arguments)}");
+            Backend.Current.Record("Compile", new[] { output }, program.Sources, ((EmscriptenToolchain)ToolChain).Sdk.Emcc.InQuotes(), arguments);
             return new[] { output };
         }
     }
@@ -106,7 +106,7 @@ namespace Bee.Toolchain.Emscripten
                 outputs.Add($"{output}.mem");
             if (linker.EmitSymbolMap)
                 outputs.Add($"{output}.symbols");
-            Backend.Current.Record("Link", outputs, libraries.Select(library => library.Path), $"{sdk.Emcc.InQuotes()} {string.Join(" ", arguments)}");
+            Backend.Current.Record("Link", outputs, libraries.Select(library => library.Path), sdk.Emcc.InQuotes(), arguments);
             return outputs.ToArray();
         }
     }

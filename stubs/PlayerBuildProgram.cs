@@ -163,7 +163,7 @@ namespace PlayerBuildProgramLibrary
             var arguments = new[] { "--convert-to-cpp", $"--platform={Il2CppPlatformName}", $"--generatedcppdir={cppDir.InQuotes()}" }
                 .Concat(flags.Where(flag => flag.Item1).Select(flag => flag.Item2))
                 .Concat(LinkedAssemblies.Select(assembly => $"--assembly={assembly.InQuotes()}"));
-            Backend.Current.Record("Il2Cpp", outputs, LinkedAssemblies, $"{$"{CodeGeneratorDir}/il2cpp{HostPlatform.Exe}".InQuotes()} {string.Join(" ", arguments)}");
+            Backend.Current.Record("Il2Cpp", outputs, LinkedAssemblies, $"{CodeGeneratorDir}/il2cpp{HostPlatform.Exe}".InQuotes(), arguments);
 
             var generatedCode = new NativeProgram(gameAssemblyOutput.FileNameWithoutExtension) { Sources = { cppDir, AdditionalCppFilesForIl2Cpp.Select(Packages.Resolve) } };
             return new Il2CppSetup { ConversionResult = new ConversionResult { GeneratedCode = generatedCode } };
@@ -200,7 +200,7 @@ namespace PlayerBuildProgramLibrary
             var arguments = new[] { $"--out={$"{m_Artifacts}/ManagedStripped".InQuotes()}", $"--platform={Il2CppPlatformName}", $"--architecture={LinkerArchitecture}", $"--search-directory={BaseLibDir.InQuotes()}", $"--editor-data-file={LinkerToEditorData.InQuotes()}" }
                 .Concat(SupportsEngineStripping ? new[] { "--enable-engine-module-stripping" } : Array.Empty<string>())
                 .Concat(ManagedAssemblies.Select(assembly => $"--include-assembly={assembly.InQuotes()}"));
-            Backend.Current.Record("ManagedLinker", LinkedAssemblies.Append(LinkerToEditorData), ManagedAssemblies, $"{$"{CodeGeneratorDir}/linker{HostPlatform.Exe}".InQuotes()} {string.Join(" ", arguments)}");
+            Backend.Current.Record("ManagedLinker", LinkedAssemblies.Append(LinkerToEditorData), ManagedAssemblies, $"{CodeGeneratorDir}/linker{HostPlatform.Exe}".InQuotes(), arguments);
             yield return LinkerToEditorData;
             if (PlayerBackupDir != null)
                 foreach (var assembly in LinkedAssemblies)
