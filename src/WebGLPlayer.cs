@@ -39,8 +39,8 @@ namespace WebGLPlayerBuildProgram
             var architecture = WebGlConfig.useWasm ? EmscriptenArchitecture.Wasm : EmscriptenArchitecture.AsmJs;
             // A host-specific Emscripten directory is used when present. Otherwise the build falls
             // back to the shared Emscripten directory.
-            var localEmscriptenDir = HostPlatform.Pick<string>($"{WebGLBuildToolsDir}/Emscripten-linux-x64", $"{WebGLBuildToolsDir}/Emscripten-mac-x64", $"{WebGLBuildToolsDir}/Emscripten-win-x64");
-            var emscriptenDir = Directory.Exists(localEmscriptenDir) ? localEmscriptenDir : HostPlatform.Pick<string>($"{WebGLBuildToolsDir}/Emscripten", $"{WebGLBuildToolsDir}/Emscripten", $"{WebGLBuildToolsDir}/Emscripten");
+            var localEmscriptenDir = HostPlatform.Pick($"{WebGLBuildToolsDir}/Emscripten-linux-x64", $"{WebGLBuildToolsDir}/Emscripten-mac-x64", $"{WebGLBuildToolsDir}/Emscripten-win-x64");
+            var emscriptenDir = Directory.Exists(localEmscriptenDir) ? localEmscriptenDir : HostPlatform.Pick($"{WebGLBuildToolsDir}/Emscripten", $"{WebGLBuildToolsDir}/Emscripten", $"{WebGLBuildToolsDir}/Emscripten");
             m_EmscriptenSDK = new EmscriptenSdk(emscriptenDir, architecture);
         }
 
@@ -213,10 +213,9 @@ namespace WebGLPlayerBuildProgram
             // into the framework, and every output then goes through naming and compression.
             foreach (var p in playerDeployed.Paths)
             {
-                var extension = p.Extension;
                 if (p.FileName.EndsWith("js.symbols") || p.FileName.EndsWith("js.symbols.stripped"))
                     yield return SetupPostProcessBuildFile(SetupSymbolStripping(p));
-                else if (extension == "js")
+                else if (p.Extension == "js")
                     yield return SetupPostProcessBuildFile(SetupAssembleFramework(p));
                 else
                     yield return SetupPostProcessBuildFile(p);
@@ -274,7 +273,7 @@ namespace WebGLPlayerBuildProgram
                 PreprocessorArgument("locals.outputPath", destination.MakeAbsolute().ToString()),
                 PreprocessorArgument("locals.minifyOutput", minify),
                 arguments
-            }.ToArray(),
+            },
             false,
             null,
             null,
@@ -300,7 +299,7 @@ namespace WebGLPlayerBuildProgram
             // The data file also carries the default and builtin-extra resources alongside the
             // collected player data.
             m_DataFiles[$"{WebGLBuildToolsDir}/data/unity_default_resources"] = "Resources/unity_default_resources";
-            m_DataFiles[$"{PlayerBuildConfig.StagingArea}" + "/Data/Resources/unity_builtin_extra"] = "Data/Resources/unity_builtin_extra";
+            m_DataFiles[$"{PlayerBuildConfig.StagingArea}/Data/Resources/unity_builtin_extra"] = "Data/Resources/unity_builtin_extra";
 
             var dataTmp = new DataAssembler().Setup($"{m_Artifacts}/webgl.data", m_DataFiles);
             yield return SetupPostProcessBuildFile(dataTmp);
@@ -465,7 +464,7 @@ namespace WebGLPlayerBuildProgram
             new[] {
                 demangleFile.InQuotes(),
                 strippingOutput.MakeAbsolute().InQuotes()
-            }.ToArray(),
+            },
             false,
             null,
             null,
