@@ -343,14 +343,14 @@ namespace WebGLPlayerBuildProgram
         NPath SetupCompressAndMarkGzip(NPath input, NPath output)
         {
             var executable = EditorConfig.EditorContentsPath + "/Tools/" + HostPlatform.Pick("7za", "7za", "7z.exe");
-            var frontFile = new NPath($"{input}.unmarked");
+            var unmarkedFile = new NPath($"{input}.unmarked");
 
             Backend.Current.AddAction(
                 "7z",
-                new[] { frontFile },
+                new[] { unmarkedFile },
                 new[] { input },
                 executable.InQuotes(),
-                new[] { "a", "-tgzip", frontFile.InQuotes(), input.InQuotes() },
+                new[] { "a", "-tgzip", unmarkedFile.InQuotes(), input.InQuotes() },
                 false,
                 null,
                 null,
@@ -368,7 +368,7 @@ namespace WebGLPlayerBuildProgram
                 null,
                 " ");
 
-            return GzipMarker.Setup(frontFile, output);
+            return GzipMarker.Setup(unmarkedFile, output);
         }
 
         /// <summary>
